@@ -1,0 +1,9 @@
+namespace HyperFlasherCli.FileTransfer.Exception
+{
+    public class TooManyRetriesException : System.Exception
+    {
+        public TooManyRetriesException()
+        {
+        }
+    }
+}

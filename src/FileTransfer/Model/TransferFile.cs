@@ -1,0 +1,82 @@
+using System;
+using System.IO;
+using System.Linq;
+
+namespace HyperFlasherCli.FileTransfer.Model
+{
+    internal class TransferFile
+    {
+        public int PageSize { get; set; }
+        public string FilePath { get; }
+        public string NameWithoutExtension { get; set; }
+        public byte[] FileBytes { get; }
+        public int Size => FileBytes.Length;
+        public FileTransferState State { get; set; }
+        public int CurrentPage { get; set; }
+
+        public int MaxPage
+        {
+            get { return (int) Math.Ceiling(Size / (double) PageSize) - 1; }
+        }
+
+        public string NameExtension => Path.GetExtension(FilePath);
+
+        public TransferFile(string filePath, byte[] fileBytes, string name)
+        {
+            SetName(name);
+            FilePath = filePath;
+            FileBytes = fileBytes;
+            State = FileTransferState.WaitingForReset;
+            CurrentPage = -1;
+            PageSize = 128;
+        }
+        
+        private void SetName(string name)
+        {
+            if (name == null)
+            {
+                NameWithoutExtension = Path.GetFileNameWithoutExtension(FilePath);
+            }
+            else
+            {
+                NameWithoutExtension = name;   
+            }
+        }
+
+        public byte[] GetCurrentPageBytes()
+        {
+            return GetPageBytes(CurrentPage, FileBytes);
+        }
+
+        private byte[] GetPageBytes(int page, byte[] sourceBytes)
+        {
+            var pageSize = GetCurrentPageSize(page);
+            var currentPageBytes = new byte[pageSize];
+            var startIndex = page * PageSize;
+            Array.Copy(sourceBytes, startIndex, currentPageBytes, 0, pageSize);
+            return currentPageBytes;
+        }
+
+        public bool IsDataInPageDifferent(byte[] transferredFile, int page)
+        {
+            if (transferredFile.Length < page * PageSize + GetCurrentPageSize(page))
+            {
+                return false;
+            }
+
+            var sourceBytes = GetPageBytes(page, FileBytes);
+            var transferredBytes = GetPageBytes(page, transferredFile);
+
+            return sourceBytes.SequenceEqual(transferredBytes);
+        }
+
+        private int GetCurrentPageSize(int page)
+        {
+            if (page == MaxPage)
+            {
+                return Size - (page * PageSize);
+            }
+            return PageSize;
+        }
+    }
+}
