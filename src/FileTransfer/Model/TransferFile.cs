@@ -23,8 +23,8 @@ namespace HyperFlasherCli.FileTransfer.Model
 
         public TransferFile(string filePath, byte[] fileBytes, string name)
         {
-            SetName(name);
             FilePath = filePath;
+            SetName(name);
             FileBytes = fileBytes;
             State = FileTransferState.WaitingForReset;
             CurrentPage = -1;

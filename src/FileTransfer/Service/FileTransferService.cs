@@ -108,11 +108,11 @@ namespace HyperFlasherCli.FileTransfer.Service
         public void SendFile(string filePath, string comPort, int baudRate, bool isVerbose, string name, string paddingMode, bool isUpdate)
         {
             _comPort = comPort;
-            _isUpdate = IsUpdatePossible(isUpdate, filePath, name);
+            _currentTransferFile = GetTransferFile(filePath, name);
+            _isUpdate = IsUpdatePossible(isUpdate, filePath, _currentTransferFile?.NameWithoutExtension);
             _paddingMode = paddingMode;
             _isVerbose = isVerbose;
             _serialConnectionService.RegisterDataReceivedCallback(this);
-            _currentTransferFile = GetTransferFile(filePath, name);
             StartTransfer(comPort, baudRate);
         }
 

@@ -23,8 +23,8 @@ namespace HyperFlasherCli.FlashTransfer.Model
 
         public FlashTransferFile(string filePath, byte[] fileBytes, string name)
         {
-            SetName(name);
             FilePath = filePath;
+            SetName(name);
             FileBytes = fileBytes;
             State = FlashTransferState.WaitingForClear;
             CurrentPage = 0;

@@ -1,0 +1,7 @@
+namespace HyperFlasherCli.Common.Callback
+{
+    internal interface ISerialDataReceivedCallback
+    {
+        void OnSerialDataReceived(string data);
+    }
+}

@@ -1,0 +1,12 @@
+namespace HyperFlasherCli.FlashTransfer.Model
+{
+    internal enum FlashTransferState
+    {
+        WaitingForClear,
+        WaitingForSize,
+        WaitingForPageIndex,
+        WaitingForPage,
+        WaitingCompletion,
+        FlashComplete
+    }
+}
