@@ -44,10 +44,9 @@ namespace HyperFlasherCli.Tests
             return Path.Combine(directory.FullName, "stubs", "hyperflash32.py");
         }
 
-        public string WriteFile(string name, byte[] bytes)
+        public void WriteFile(string name, byte[] bytes)
         {
             File.WriteAllBytes(Path.Combine(Folder, name), bytes);
-            return Path.Combine(Folder, name);
         }
 
         // The commands that the stand-in received since the last call.
