@@ -22,6 +22,7 @@ namespace HyperFlasherCli.Tests
         public string SdFolder => Path.Combine(Folder, "cart", "sd");
         public string FlashFile => Path.Combine(Folder, "cart", "flash.bin");
         private string LogFile => Path.Combine(Folder, "cart.log");
+        public int ExitCode { get; private set; }
 
         public Cart()
         {
@@ -71,7 +72,9 @@ namespace HyperFlasherCli.Tests
             {
                 run.Type(typed);
             }
-            return run.WaitForExit();
+            var output = run.WaitForExit();
+            ExitCode = run.ExitCode;
+            return output;
         }
 
         public static bool Until(Func<bool> condition)
@@ -141,6 +144,8 @@ namespace HyperFlasherCli.Tests
                 }
             }
         }
+
+        public int ExitCode => _process.ExitCode;
 
         public void Type(string line)
         {

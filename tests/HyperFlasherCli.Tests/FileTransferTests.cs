@@ -27,6 +27,7 @@ namespace HyperFlasherCli.Tests
             cart.WriteFile("game.vb", game);
 
             Assert.Contains("Flashing done!", cart.Run("-p hf32 -f game.vb -n mygame -m 2"));
+            Assert.Equal(0, cart.ExitCode);
             var commands = cart.TakeCommands();
             Assert.Equal(game, File.ReadAllBytes(cart.FlashFile));
             Assert.Contains("<FSN_mygame>", commands);

@@ -19,6 +19,7 @@ namespace HyperFlasherCli.Tests
             Assert.Contains("Sending file: rom", output);
             Assert.Contains("Flash Cleared", output);
             Assert.Contains("Flashing done!", output);
+            Assert.Equal(0, cart.ExitCode);
             var commands = cart.TakeCommands();
             Assert.Contains("<FLC_rom>", commands);
             Assert.Contains("<FLS_0004>", commands);

@@ -12,6 +12,7 @@ namespace HyperFlasherCli.Tests
             File.WriteAllText(Path.Combine(cart.SdFolder, "game.vb"), "game");
 
             Assert.Contains("Command FSD succeeded", cart.Run("-p hf32 -d", "y"));
+            Assert.Equal(0, cart.ExitCode);
             Assert.Equal(new[] { "<FSD>" }, cart.TakeCommands());
             Assert.Empty(Directory.GetFiles(cart.SdFolder));
         }
@@ -33,6 +34,7 @@ namespace HyperFlasherCli.Tests
             using var cart = new Cart();
 
             Assert.Contains("Could not open port nowhere", cart.Run("-p nowhere -d", "y"));
+            Assert.Equal(1, cart.ExitCode);
         }
     }
 }

@@ -34,7 +34,7 @@ namespace HyperFlasherCli.Command.Service
                 WaitForResponse(command);
             }
             _serialConnectionService.Disconnect();
-            Environment.Exit(1);
+            Environment.Exit(_responseReceived.IsSet ? 0 : 1);
         }
 
         private void WaitForResponse(string command)

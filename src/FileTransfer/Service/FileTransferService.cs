@@ -210,7 +210,7 @@ namespace HyperFlasherCli.FileTransfer.Service
             _serialConnectionService.Disconnect();
             StoreTransferredFile();   
             
-            Environment.Exit(1);
+            Environment.Exit(0);
         }
 
         private void StoreTransferredFile()

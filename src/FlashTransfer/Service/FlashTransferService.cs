@@ -175,7 +175,7 @@ namespace HyperFlasherCli.FlashTransfer.Service
             PrintBenchmark();
             _serialConnectionService.Disconnect();
             
-            Environment.Exit(1);
+            Environment.Exit(0);
         }
 
         private void PrintBenchmark()
