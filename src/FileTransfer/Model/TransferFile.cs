@@ -57,7 +57,7 @@ namespace HyperFlasherCli.FileTransfer.Model
             return currentPageBytes;
         }
 
-        public bool IsDataInPageDifferent(byte[] transferredFile, int page)
+        public bool IsDataInPageEqual(byte[] transferredFile, int page)
         {
             if (transferredFile.Length < page * PageSize + GetCurrentPageSize(page))
             {

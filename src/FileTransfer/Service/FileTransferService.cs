@@ -383,7 +383,7 @@ namespace HyperFlasherCli.FileTransfer.Service
             if (_isUpdate)
             {
                 var transferredFile = _storageService.GetTransferredFile(_currentTransferFile.FilePath, _currentTransferFile.NameWithoutExtension);
-                while (_currentTransferFile.CurrentPage <= _currentTransferFile.MaxPage && _currentTransferFile.IsDataInPageDifferent(transferredFile, _currentTransferFile.CurrentPage))
+                while (_currentTransferFile.CurrentPage <= _currentTransferFile.MaxPage && _currentTransferFile.IsDataInPageEqual(transferredFile, _currentTransferFile.CurrentPage))
                 {
                     _currentTransferFile.CurrentPage++;
                 }

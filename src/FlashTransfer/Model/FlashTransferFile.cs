@@ -57,7 +57,7 @@ namespace HyperFlasherCli.FlashTransfer.Model
             return currentPageBytes;
         }
 
-        public bool IsDataInPageDifferent(byte[] transferredFile, int page)
+        public bool IsDataInPageEqual(byte[] transferredFile, int page)
         {
             var sourceBytes = GetPageBytes(page, FileBytes);
             var transferredBytes = GetPageBytes(page, transferredFile);
