@@ -50,7 +50,7 @@ namespace HyperFlasherCli.FileTransfer.Model
 
         private byte[] GetPageBytes(int page, byte[] sourceBytes)
         {
-            var pageSize = GetCurrentPageSize(page);
+            var pageSize = GetPageSize(page);
             var currentPageBytes = new byte[pageSize];
             var startIndex = page * PageSize;
             Array.Copy(sourceBytes, startIndex, currentPageBytes, 0, pageSize);
@@ -59,7 +59,7 @@ namespace HyperFlasherCli.FileTransfer.Model
 
         public bool IsDataInPageEqual(byte[] transferredFile, int page)
         {
-            if (transferredFile.Length < page * PageSize + GetCurrentPageSize(page))
+            if (transferredFile.Length < page * PageSize + GetPageSize(page))
             {
                 return false;
             }
@@ -70,7 +70,7 @@ namespace HyperFlasherCli.FileTransfer.Model
             return sourceBytes.SequenceEqual(transferredBytes);
         }
 
-        private int GetCurrentPageSize(int page)
+        private int GetPageSize(int page)
         {
             if (page == MaxPage)
             {

@@ -50,7 +50,7 @@ namespace HyperFlasherCli.FlashTransfer.Model
 
         private byte[] GetPageBytes(int page, byte[] sourceBytes)
         {
-            var pageSize = GetCurrentPageSize(page);
+            var pageSize = GetPageSize(page);
             var currentPageBytes = new byte[pageSize];
             var startIndex = page * PageSize;
             Array.Copy(sourceBytes, startIndex, currentPageBytes, 0, pageSize);
@@ -65,7 +65,7 @@ namespace HyperFlasherCli.FlashTransfer.Model
             return sourceBytes.SequenceEqual(transferredBytes);
         }
 
-        private int GetCurrentPageSize(int page)
+        private int GetPageSize(int page)
         {
             if (page == MaxPage)
             {
