@@ -7,7 +7,6 @@ using HyperFlasherCli.Common.Callback;
 using HyperFlasherCli.Common.Service;
 using HyperFlasherCli.FileTransfer.Exception;
 using HyperFlasherCli.FileTransfer.Model;
-using TransferFile = HyperFlasherCli.FileTransfer.Model.TransferFile;
 using Timer = System.Timers.Timer;
 
 namespace HyperFlasherCli.FileTransfer.Service
