@@ -31,8 +31,8 @@ namespace HyperFlasherCli.Formatter.Service
             System.Console.WriteLine("Formatting will delete all data on the SD card.");
             System.Console.WriteLine("Are yous ure you want to continue? ([y]es/[n]o)");
             
-            var readKey = Console.ReadLine();
-            return readKey == "y" || readKey == "yes";
+            var answer = Console.ReadLine();
+            return answer == "y" || answer == "yes";
         }
     }
 }
